@@ -61,7 +61,7 @@ namespace ZenriRel
                     }
                 }
 
-                using (MainForm form = new MainForm(startHidden, WakeEventName))
+                using (ObraTo.StudioMainForm form = new ObraTo.StudioMainForm(startHidden, WakeEventName))
                 {
                     Application.Run(form);
                 }

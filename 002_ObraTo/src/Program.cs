@@ -427,7 +427,7 @@ namespace ObraTo
             contentPanel.BringToFront();
         }
 
-        private static Dictionary<string, string> ReadEnvMap(string path)
+        internal static Dictionary<string, string> ReadEnvMap(string path)
         {
             Dictionary<string, string> m = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // Both a missing file and a read error yield an empty map, so every field falls back
