@@ -14,7 +14,7 @@ namespace ObraTo
     internal static class Program
     {
         private const string MutexName = "Local\\WeltaZaSingleton_v1";
-        private const String WakeEventName = "Local\\WeltaZaWakeEvent_v1";
+        private const string WakeEventName = "Local\\WeltaZaWakeEvent_v1";
 
         /// <summary>
         /// WinForms and the WebView2 control require a single-threaded apartment on the UI thread.
@@ -27,11 +27,11 @@ namespace ObraTo
             // These handlers are registered before any form exists, so startup failures are logged
             // too. With CatchException, UI-thread exceptions reach ThreadException instead of
             // ending the process.
-            Application.ThreadException += new ThreadExceptionEventHandler(
-                (sender, ev) => WriteCrashLog("ThreadException", ev != null ? ev.Exception : null));
-            AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(
+            Application.ThreadException +=
+                (sender, ev) => WriteCrashLog("ThreadException", ev != null ? ev.Exception : null);
+            AppDomain.CurrentDomain.UnhandledException +=
                 (sender, ev) => WriteCrashLog("UnhandledException",
-                    ev != null ? ev.ExceptionObject as Exception : null));
+                    ev != null ? ev.ExceptionObject as Exception : null);
 
             // DPI-aware (125%/150% 배율)
             try { NativeMethods.SetProcessDPIAware(); } catch { }
